@@ -1,0 +1,351 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using RENSAVIA.UsbDevice.Exceptions;
+using SPORTident;
+using SPORTident.Common;
+using SPORTident.Communication.UsbDevice;
+using SPORTident.Communication.UsbDevice.UsbHid;
+using Serilog;
+
+namespace RENSAVIA.UsbDevice
+{
+    public class LowLevelUsbDevice : IDisposable
+    {
+        private const byte C_FF = 0xFF;
+        private const byte C_STX = 0x02;
+        private const byte C_ETX = 0x03;
+        private const byte C_DLE = 0x10;
+        private const byte C_NAK = 0x15;
+
+        private readonly UsbDevice _usbDevice;
+        protected readonly InstructionQueue _instructionQueue;
+
+        public bool IsOpen => _usbDevice.IsOpen;
+
+        public LowLevelUsbDevice(DeviceInfo deviceInfo)
+        {
+            _usbDevice = UsbDeviceFactory.Create(deviceInfo);
+            if (_usbDevice == null)
+            {
+                throw new LowLevelUsbDeviceException("Couldn't detect any USB device.");
+            }
+            _instructionQueue = new InstructionQueue();
+            _usbDevice.DataReceived += HandleUsbDeviceDataReceived;
+        }
+
+        public virtual void Dispose()
+        {
+            _usbDevice.DataReceived -= HandleUsbDeviceDataReceived;
+            _usbDevice.Dispose();
+        }
+
+        public void Open()
+        {
+            _usbDevice.Open();
+        }
+
+        public void Close()
+        {
+            _usbDevice.Close();
+        }
+
+        public void SendInstruction(byte commandByte, ICollection<byte> data, string description = "")
+        {
+            if (_usbDevice.IsOpen == false)
+            {
+                throw new LowLevelUsbDeviceException($"Failed to send the instruction with the description: {description}." +
+                   $" USB device port is not open.");
+            }
+            List<byte> l_uisSerialCmd = new List<byte>();
+            if (commandByte == 0)
+            {
+                Log.Error("Failed to send the instruction. Command byte is 0.");
+                throw new LowLevelUsbDeviceException("Failed to send the instruction. Command byte is 0.");
+            }
+            if (data != null && data.Count > 255)
+            {
+                Log.Error("Instruction data count {Count} is bigger than 255.", data.Count);
+                throw new LowLevelUsbDeviceException($"Failed to the the instruction. Data count {data.Count} is bigger than 255.");
+            }
+            byte[] lbaStart = new byte[] { C_FF, C_STX };
+            byte[] lbaEnd = new byte[] { C_ETX };
+            byte lubDataLen = data == null ? (byte)0 : (byte)data.Count;
+            List<byte> lList = new List<byte>() { (byte)commandByte, (byte)lubDataLen };
+            if (data != null && data.Count > 0)
+            {
+                lList.AddRange(data);
+            }
+            byte[] lbaCRC = Helper.CRC_GetAsByteArray(Helper.Crc(lList.ToArray()));
+            l_uisSerialCmd.AddRange(lbaStart);
+            l_uisSerialCmd.Add((byte)commandByte);
+            l_uisSerialCmd.Add((byte)lubDataLen);
+            if (data != null && data.Count > 0)
+            {
+                l_uisSerialCmd.AddRange(data);
+            }
+            l_uisSerialCmd.AddRange(lbaCRC);
+            l_uisSerialCmd.AddRange(lbaEnd);
+            Log.Debug("Serial data prepared for instruction {Description}.", description);
+            LowLevelUsbDevice.SendSerialCmdEx(_usbDevice, l_uisSerialCmd.ToArray());
+        }
+
+        private static void SendSerialCmdEx(UsbDevice usbDevice, byte[] data)
+        {
+            Log.Debug("OUT: {Data}", BitConverter.ToString(data));
+            try
+            {
+                usbDevice.Write(data, 0, data.Length);
+            }
+            catch (Exception l_excException)
+            {
+                Log.Error("Serial data {Data} send failed. {Exception}", BitConverter.ToString(data), l_excException);
+                throw new LowLevelUsbDeviceException($"Serial data {BitConverter.ToString(data)} send failed.");
+            }
+        }
+
+        private void HandleUsbDeviceDataReceived(object sender, UsbHidData e)
+        {
+            try
+            {
+                var numOfBytes = _usbDevice.BytesToRead;
+                var buffer = new byte[numOfBytes];
+                _usbDevice.Read(buffer, 0, numOfBytes);
+                foreach (var instruction in GetInstructionsFromBuffer(buffer))
+                {
+                    Log.Debug("IN: {Data}", BitConverter.ToString(instruction.GetCompleteInstruction(false)));
+                    _instructionQueue.TryAdd(instruction);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Processing the data received from the USB device failed. {Exception}", ex);
+                throw ex;
+            }
+        }
+
+        private static List<Instruction> GetInstructionsFromBuffer(byte[] data)
+        {
+            var deviceIndex = 0;
+            // Variables designated to USB HID instructions
+            // in the case of second device.
+            List<byte>[] usbRawBytes = { new List<byte>(), new List<byte>() };
+            List<byte>[] usbInBytes = { new List<byte>(), new List<byte>() };
+            byte[] usbCommandByte = new byte[2];
+            byte[] usbInstrLenth = new byte[2];
+            // Flags for communication states
+            bool[] usbIsDlEread = new bool[2];
+            bool[] usbIsStXread = new bool[2];
+            bool[] usbIsEtXread = new bool[2];
+            bool[] usbIsData = new bool[2];
+            bool[] usbIsHtoD = new bool[2];
+            // Counters
+            int[] usbNakReadCount = new int[2];
+            ushort[] usbCodeNumber = new ushort[2];
+            int[] usbRealInByteCount = new int[2];
+            byte[] usbInstructionLen = new byte[2];
+            // secondary supplementary methods not returning  a complex datatype
+            void InitValues()
+            {
+                usbRealInByteCount[deviceIndex] = 0;
+                usbInBytes[deviceIndex].Clear();
+                usbIsEtXread[deviceIndex] = false;
+                usbIsStXread[deviceIndex] = false;
+                usbIsDlEread[deviceIndex] = false;
+                usbIsData[deviceIndex] = false;
+                usbCodeNumber[deviceIndex] = 0;
+                usbCommandByte[deviceIndex] = 0x00;
+            }
+
+            void ResetCounters()
+            {
+                usbNakReadCount[deviceIndex] = 0;
+                usbInstructionLen[deviceIndex] = 0x00;
+            }
+
+            // complex function, iterating all read USB bytes
+            List<Instruction> lInstructions = new List<Instruction>();
+            usbRawBytes[deviceIndex].AddRange(data);
+            while (true)
+            {
+                if (usbRawBytes == null || usbRawBytes[deviceIndex].Count == 0)
+                {
+                    break;
+                }
+                byte lubByte = usbRawBytes[deviceIndex][0];
+                usbRawBytes[deviceIndex].RemoveAt(0);
+                if (usbIsDlEread[deviceIndex])
+                {
+                    usbIsDlEread[deviceIndex] = false;
+                    usbIsData[deviceIndex] = true;
+                }
+                else
+                {
+                    // communication monitoring
+                    usbIsData[deviceIndex] = false;
+                    switch (lubByte)
+                    {
+                        case C_FF:
+                            {
+                                usbIsData[deviceIndex] = true;
+                                break;
+                            }
+                        case C_STX:
+                            {
+                                // Restart of communication
+                                if (usbIsStXread[deviceIndex])
+                                {
+                                    usbIsData[deviceIndex] = true;
+                                }
+                                else
+                                {
+                                    InitValues();
+                                    usbIsStXread[deviceIndex] = true;
+                                    usbNakReadCount[deviceIndex] = 0;
+                                    usbIsHtoD[deviceIndex] = false;
+                                }
+                                break;
+                            }
+                        case C_ETX:
+                            {
+                                if ((usbInstructionLen[deviceIndex] == 0 | usbRealInByteCount[deviceIndex] >= usbInstructionLen[deviceIndex])
+                                    & (!usbIsHtoD[deviceIndex] | usbRealInByteCount[deviceIndex] > 1))
+                                {
+                                    usbIsEtXread[deviceIndex] = true;
+                                }
+                                else
+                                {
+                                    usbIsData[deviceIndex] = true;
+                                }
+                                break;
+                            }
+                        case C_DLE:
+                            {
+                                if (usbIsHtoD[deviceIndex])
+                                {
+                                    usbIsData[deviceIndex] = true;
+                                }
+                                else
+                                {
+                                    usbIsDlEread[deviceIndex] = true;
+                                }
+                                break;
+                            }
+                        case C_NAK:
+                            {
+                                // Communication fault
+                                if (usbIsHtoD[deviceIndex] & usbIsStXread[deviceIndex])
+                                {
+                                    usbIsData[deviceIndex] = true;
+                                }
+                                else
+                                {
+                                    // Device asking for instructions
+                                    Instruction lNak = new Instruction(C_NAK);
+                                    lInstructions.Add(lNak);
+                                    InitValues();
+                                }
+                                break;
+                            }
+                        default:
+                            {
+                                usbIsData[deviceIndex] = true;
+                                break;
+                            }
+                    }
+                }
+                if (usbIsData[deviceIndex])
+                {
+                    switch (usbRealInByteCount[deviceIndex])
+                    {
+                        case 0:
+                            {
+                                usbCommandByte[deviceIndex] = lubByte;
+                                usbIsHtoD[deviceIndex] = lubByte == 0x02 | (lubByte >= 0x80 & !(lubByte == 0xc4));
+                                break;
+                            }
+                        case 1:
+                            {
+                                usbCodeNumber[deviceIndex] = lubByte;
+                                usbInstrLenth[deviceIndex] = lubByte;
+                                if (usbIsHtoD[deviceIndex] && usbInstrLenth[deviceIndex] < 0xfc)
+                                {
+                                    usbInstructionLen[deviceIndex] = (byte)(usbInstrLenth[deviceIndex] + 4);
+                                }
+                                break;
+                            }
+                        default:
+                            {
+                                if (usbIsHtoD[deviceIndex] && usbRealInByteCount[deviceIndex] < 4)
+                                {
+                                    switch (usbRealInByteCount[deviceIndex])
+                                    {
+                                        case 2:
+                                            {
+                                                if (lubByte > 0x03)
+                                                {
+                                                    usbCodeNumber[deviceIndex] = 0x300;
+                                                }
+                                                else
+                                                {
+                                                    usbCodeNumber[deviceIndex] = (ushort)(lubByte << 8);
+                                                }
+                                                break;
+                                            }
+                                        case 3:
+                                            {
+                                                usbCodeNumber[deviceIndex] += lubByte;
+                                                break;
+                                            }
+                                    }
+                                }
+                                break;
+                            }
+                    }
+                    usbInBytes[deviceIndex].Add(lubByte);
+                    usbRealInByteCount[deviceIndex]++;
+                }
+                // Finish reading of the instruction
+                if (usbIsStXread[deviceIndex] && usbIsEtXread[deviceIndex])
+                {
+                    byte[] buffer = null;
+                    Instruction lInstruction;
+                    if (usbIsHtoD[deviceIndex])
+                    {
+                        int lenCrc = usbInBytes[deviceIndex].ToArray().Length;
+                        buffer = new byte[2];
+                        buffer[0] = usbInBytes[deviceIndex][lenCrc - 2];
+                        buffer[1] = usbInBytes[deviceIndex][lenCrc - 1];
+                    }
+                    byte[] instrData = null;
+                    lInstruction = new Instruction(usbCommandByte[deviceIndex]);
+                    if (usbIsHtoD[deviceIndex] && usbInBytes[deviceIndex] != null)
+                    {
+                        int lenCrc = usbInBytes[deviceIndex].ToArray().Length;
+                        instrData = new byte[lenCrc <= 4 ? 0 : lenCrc - 4];
+                        Array.ConstrainedCopy(usbInBytes[deviceIndex].ToArray(), 2, instrData, 0, instrData.Length);
+                        lInstruction = new Instruction(usbCommandByte[deviceIndex], usbInstrLenth[deviceIndex], instrData, buffer);
+                    }
+                    else
+                    {
+                        if (usbInBytes[deviceIndex] != null)
+                        {
+                            int lenCrc = usbInBytes[deviceIndex].ToArray().Length;
+                            if (lenCrc >= 2)
+                            {
+                                instrData = new byte[lenCrc - 1];
+                                Array.ConstrainedCopy(usbInBytes[deviceIndex].ToArray(), 1, instrData, 0, instrData.Length);
+                            }
+                            lInstruction = new Instruction(usbCommandByte[deviceIndex], instrData);
+                        }
+                    }
+                    lInstruction.CodeNumber = (uint)usbCodeNumber[deviceIndex];
+                    ResetCounters();
+                    InitValues();
+                    lInstructions.Add(lInstruction);
+                }
+            }
+            return lInstructions;
+        }
+    }
+}
