@@ -84,7 +84,7 @@ namespace RENSAVIA.UsbDevice
 
         private static DeviceInfo GetSa3UsbDeviceInfo(ComDeviceInfo comDeviceInfo)
         {
-            return new DeviceInfo(DeviceType.SI)
+            return new DeviceInfo(DeviceType.COMPort)
             {
                 DeviceName = comDeviceInfo.Name,
                 DeviceSerial = GetUsbSerialNumberFromDeviceId(comDeviceInfo.InstanceId),

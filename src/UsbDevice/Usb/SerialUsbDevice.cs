@@ -71,7 +71,7 @@ namespace RENSAVIA.UsbDevice
 
         private void HandleSerialPortDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            OnDataReceived(e.EventType);
+            OnDataReceived((UsbHidData)e.EventType);
         }
 
         private void HandleSerialPortPinChanged(object sender, SerialPinChangedEventArgs e)

@@ -1,0 +1,7 @@
+namespace RENSAVIA.UsbDevice.Models
+{
+    public enum CardFamily : byte
+    {
+        LfHts = 1
+    }
+}
