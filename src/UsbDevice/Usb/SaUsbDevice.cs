@@ -67,7 +67,7 @@ namespace RENSAVIA.UsbDevice
                 {
                     var data = firmwareImage.GetNextFirmwarePackage(blockNumber);
                     blockNumber++;
-                    OnDownloaderStateChanged(DownloadState.InProgress, blockNumber * 100 / firmwareImage.NumberOfPackages);
+                    OnDownloaderStateChanged(DownloadState.InProgress, blockNumber * 100 / (firmwareImage.NumberOfPackages + 1));
                     SendInstruction(FIRMWARE_WRITE, data.ToArray(), $"Write firmware: " + $"Sent package {blockNumber}/{firmwareImage.NumberOfPackages}");
                     if (_instructionQueue.TryTake(out Instruction instruction, DEVICE_REPLY_TIMEOUT_MS) == false)
                     {
