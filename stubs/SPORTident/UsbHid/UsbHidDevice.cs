@@ -18,7 +18,9 @@ namespace SPORTident.Communication.UsbDevice.UsbHid
         private SerialPort _serialPort;
 
         public event EventHandler<UsbHidData> DataReceived;
+#pragma warning disable CS0067 // No reader here is unplugged while it is open.
         public event EventHandler Disconnected;
+#pragma warning restore CS0067
 
         public string DeviceName { get; set; }
         public Encoding Encoding { get; set; }
