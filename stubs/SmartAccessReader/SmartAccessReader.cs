@@ -134,7 +134,7 @@ namespace RENSAVIA.UsbDevice.Stubs
 
         public void PresentCard(byte[] cardId, byte cardFamily)
         {
-            Answer(DRIVER_CARD_DETECTED, cardId.Concat(new byte[4]).Append(cardFamily).ToArray());
+            SendFrame(DRIVER_CARD_DETECTED, cardId.Concat(new byte[4]).Append(cardFamily).ToArray());
         }
 
         private unsafe void ServeLibrary()
@@ -189,11 +189,11 @@ namespace RENSAVIA.UsbDevice.Stubs
             switch (command)
             {
                 case SDATA_READ:
-                    Answer(SDATA_READ, data.Take(2).Concat(SystemMemory.Skip(address).Take(data[2])).ToArray());
+                    SendFrame(SDATA_READ, data.Take(2).Concat(SystemMemory.Skip(address).Take(data[2])).ToArray());
                     break;
                 case SDATA_WRITE:
                     data.Skip(2).ToArray().CopyTo(SystemMemory, address);
-                    Answer(SDATA_WRITE, data.Take(2).ToArray());
+                    SendFrame(SDATA_WRITE, data.Take(2).ToArray());
                     break;
                 case FIRMWARE_WRITE:
                     int packageCount = data[2] | (data[3] << 8);
@@ -204,20 +204,20 @@ namespace RENSAVIA.UsbDevice.Stubs
                             FirmwareImage.Clear();
                         }
                         FirmwareImage.AddRange(data.Skip(4));
-                        Answer(FIRMWARE_WRITE, data.Take(4).ToArray());
+                        SendFrame(FIRMWARE_WRITE, data.Take(4).ToArray());
                     }
                     else
                     {
                         int crc = (data[4] << 8) | data[5];
                         byte flag = crc == CrcCcitt(FirmwareImage) ? C_CRC_OK : (byte)0;
-                        Answer(FIRMWARE_WRITE, data.Take(4).Append(flag).ToArray());
+                        SendFrame(FIRMWARE_WRITE, data.Take(4).Append(flag).ToArray());
                     }
                     break;
             }
         }
 
         // An extended frame: 02 cmd len data crc-hi crc-lo 03, written in one write.
-        private void Answer(byte command, byte[] data)
+        public void SendFrame(byte command, byte[] data)
         {
             byte[] crcInput = new[] { command, (byte)data.Length }.Concat(data).ToArray();
             Send(new[] { C_STX }.Concat(crcInput).Concat(Helper.CRC_GetAsByteArray(Helper.Crc(crcInput))).Append(C_ETX).ToArray());

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using RENSAVIA.UsbDevice.Exceptions;
 using RENSAVIA.UsbDevice.Models;
 using RENSAVIA.UsbDevice.Stubs;
-using SPORTident.Common;
 using SPORTident.Communication.UsbDevice;
 using Xunit;
 
@@ -105,8 +104,7 @@ namespace RENSAVIA.UsbDevice.Tests
 
                 wait = Task.Run(() => device.WaitUntilDriverCardIsDetected(CardFamily.LfHts));
                 await Task.Delay(500);
-                byte[] crcInput = new byte[] { 0xA8, 9 }.Concat(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 1 }).ToArray();
-                reader.Send(new byte[] { 0x02 }.Concat(crcInput).Concat(Helper.CRC_GetAsByteArray(Helper.Crc(crcInput))).Append((byte)0x03).ToArray());
+                reader.SendFrame(0xA8, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 1 });
                 Assert.Same(wait, await Task.WhenAny(wait, Task.Delay(WAIT_BOUND_MS)));
                 await Assert.ThrowsAsync<SaUsbDeviceException>(() => wait);
             }
