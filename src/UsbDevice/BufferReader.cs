@@ -16,29 +16,31 @@ namespace RENSAVIA.UsbDevice
 
         private const byte C_NAK = 21;
 
+        // Parser state, kept between calls: a frame may arrive in more than one read.
+        private static readonly List<byte>[] inBuffer = new List<byte>[2]
+        {
+            new List<byte>(),
+            new List<byte>()
+        };
+        private static readonly List<byte>[] usbInBytes = new List<byte>[2]
+        {
+            new List<byte>(),
+            new List<byte>()
+        };
+        private static readonly byte[] usbCommandByte = new byte[2];
+        private static readonly byte[] usbNumberOfRecord = new byte[2];
+        private static readonly bool[] usbIsDlEread = new bool[2];
+        private static readonly bool[] usbIsStXread = new bool[2];
+        private static readonly bool[] usbIsEtXread = new bool[2];
+        private static readonly bool[] usbIsData = new bool[2];
+        private static readonly bool[] usbIsExtended = new bool[2];
+        private static readonly int[] usbNakReadCount = new int[2];
+        private static readonly ushort[] usbCodeNumber = new ushort[2];
+        private static readonly int[] usbRealInByteCount = new int[2];
+        private static readonly byte[] usbInstructionLen = new byte[2];
+
         internal static List<Instruction> ReadBufferBytewise(byte deviceIndex, byte[] data)
         {
-            List<byte>[] inBuffer = new List<byte>[2]
-            {
-                new List<byte>(),
-                new List<byte>()
-            };
-            List<byte>[] usbInBytes = new List<byte>[2]
-            {
-                new List<byte>(),
-                new List<byte>()
-            };
-            byte[] usbCommandByte = new byte[2];
-            byte[] usbNumberOfRecord = new byte[2];
-            bool[] usbIsDlEread = new bool[2];
-            bool[] usbIsStXread = new bool[2];
-            bool[] usbIsEtXread = new bool[2];
-            bool[] usbIsData = new bool[2];
-            bool[] usbIsExtended = new bool[2];
-            int[] usbNakReadCount = new int[2];
-            ushort[] usbCodeNumber = new ushort[2];
-            int[] usbRealInByteCount = new int[2];
-            byte[] usbInstructionLen = new byte[2];
             void InitValues()
             {
                 usbRealInByteCount[deviceIndex] = 0;

@@ -1,7 +1,7 @@
 // Stand-in for a RENSAVIA SmartAccess reader, which this machine doesn't have; not part of the product.
 // It lives on a pseudo-terminal: the library opens the slave side (PortName) as its serial line. It answers
-// SDATA_READ and SDATA_WRITE from a 512-byte system memory, confirms FIRMWARE_WRITE packages and checks the
-// final CRC-CCITT against the image it received, and reports a driver card when told to.
+// SDATA_READ and SDATA_WRITE from its system memory (512 bytes unless told otherwise), confirms FIRMWARE_WRITE
+// packages and checks the final CRC-CCITT against the image it received, and reports a driver card when told to.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -39,7 +39,7 @@ namespace RENSAVIA.UsbDevice.Stubs
 
         public string PortName { get; }
 
-        public byte[] SystemMemory { get; } = new byte[512];
+        public byte[] SystemMemory { get; }
 
         public List<byte> FirmwareImage { get; } = new List<byte>();
 
@@ -88,8 +88,9 @@ namespace RENSAVIA.UsbDevice.Stubs
             public short Revents;
         }
 
-        public SmartAccessReader(uint serialNumber, string firmwareVersion)
+        public SmartAccessReader(uint serialNumber, string firmwareVersion, int systemMemorySize = 512)
         {
+            SystemMemory = new byte[systemMemorySize];
             BitConverter.GetBytes(serialNumber).CopyTo(SystemMemory, SYSMEM_SETTINGS);
             Encoding.ASCII.GetBytes(firmwareVersion.PadRight(4).Substring(0, 4)).CopyTo(SystemMemory, SYSMEM_SI_SW_VERSION);
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using RENSAVIA.UsbDevice.Exceptions;
 using RENSAVIA.UsbDevice.Stubs;
 using SPORTident;
@@ -60,6 +61,12 @@ namespace RENSAVIA.UsbDevice.Tests
                 Instruction extended = device.Take();
                 Assert.Equal(0xF0, extended.CommandByte);
                 Assert.Equal(new byte[] { 0x4D }, extended.Data);
+
+                // A frame that arrives in two reads.
+                reader.Send(new byte[] { 0x02, 0xF0, 0x01 });
+                Thread.Sleep(500);
+                reader.Send(new byte[] { 0x4D, 0x6D, 0x0A, 0x03 });
+                Assert.Equal(new byte[] { 0x4D }, device.Take().Data);
             }
         }
     }

@@ -37,6 +37,12 @@ namespace RENSAVIA.UsbDevice.Tests
             {
                 Assert.Equal("0512", device.GetFirmwareVersion());
             }
+            // A memory that ends 32 bytes after the settings: the reply holds the version but not the Bluetooth parts.
+            using (var reader = new SmartAccessReader(12345, "0512", 0x1A0))
+            using (var device = OpenSa3(reader))
+            {
+                Assert.Equal("0512", device.GetFirmwareVersion());
+            }
         }
 
         [Fact]

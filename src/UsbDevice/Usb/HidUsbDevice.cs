@@ -64,7 +64,10 @@ namespace RENSAVIA.UsbDevice
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            return (int)_usbHidDevice.Read(ref buffer, (uint)count);
+            byte[] received = new byte[count];
+            int receivedCount = (int)_usbHidDevice.Read(ref received, (uint)count);
+            Array.Copy(received, 0, buffer, offset, receivedCount);
+            return receivedCount;
         }
 
         private void HandleUsbHidDeviceDataReceived(object sender, UsbHidData e)

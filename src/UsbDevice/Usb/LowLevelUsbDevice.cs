@@ -20,6 +20,24 @@ namespace RENSAVIA.UsbDevice
 
         private readonly UsbDevice _usbDevice;
         protected readonly InstructionQueue _instructionQueue;
+        // Parser state, kept between reads: a frame may arrive in more than one read.
+        // Variables designated to USB HID instructions
+        // in the case of second device.
+        private readonly List<byte>[] usbRawBytes = { new List<byte>(), new List<byte>() };
+        private readonly List<byte>[] usbInBytes = { new List<byte>(), new List<byte>() };
+        private readonly byte[] usbCommandByte = new byte[2];
+        private readonly byte[] usbInstrLenth = new byte[2];
+        // Flags for communication states
+        private readonly bool[] usbIsDlEread = new bool[2];
+        private readonly bool[] usbIsStXread = new bool[2];
+        private readonly bool[] usbIsEtXread = new bool[2];
+        private readonly bool[] usbIsData = new bool[2];
+        private readonly bool[] usbIsHtoD = new bool[2];
+        // Counters
+        private readonly int[] usbNakReadCount = new int[2];
+        private readonly ushort[] usbCodeNumber = new ushort[2];
+        private readonly int[] usbRealInByteCount = new int[2];
+        private readonly byte[] usbInstructionLen = new byte[2];
 
         public bool IsOpen => _usbDevice.IsOpen;
 
@@ -108,13 +126,16 @@ namespace RENSAVIA.UsbDevice
         {
             try
             {
-                var numOfBytes = _usbDevice.BytesToRead;
-                var buffer = new byte[numOfBytes];
-                _usbDevice.Read(buffer, 0, numOfBytes);
-                foreach (var instruction in GetInstructionsFromBuffer(buffer))
+                lock (usbInBytes)
                 {
-                    Log.Debug("IN: {Data}", BitConverter.ToString(instruction.GetCompleteInstruction(false)));
-                    _instructionQueue.TryAdd(instruction);
+                    var numOfBytes = _usbDevice.BytesToRead;
+                    var buffer = new byte[numOfBytes];
+                    _usbDevice.Read(buffer, 0, numOfBytes);
+                    foreach (var instruction in GetInstructionsFromBuffer(buffer))
+                    {
+                        Log.Debug("IN: {Data}", BitConverter.ToString(instruction.GetCompleteInstruction(false)));
+                        _instructionQueue.TryAdd(instruction);
+                    }
                 }
             }
             catch (Exception ex)
@@ -124,26 +145,9 @@ namespace RENSAVIA.UsbDevice
             }
         }
 
-        private static List<Instruction> GetInstructionsFromBuffer(byte[] data)
+        private List<Instruction> GetInstructionsFromBuffer(byte[] data)
         {
             var deviceIndex = 0;
-            // Variables designated to USB HID instructions
-            // in the case of second device.
-            List<byte>[] usbRawBytes = { new List<byte>(), new List<byte>() };
-            List<byte>[] usbInBytes = { new List<byte>(), new List<byte>() };
-            byte[] usbCommandByte = new byte[2];
-            byte[] usbInstrLenth = new byte[2];
-            // Flags for communication states
-            bool[] usbIsDlEread = new bool[2];
-            bool[] usbIsStXread = new bool[2];
-            bool[] usbIsEtXread = new bool[2];
-            bool[] usbIsData = new bool[2];
-            bool[] usbIsHtoD = new bool[2];
-            // Counters
-            int[] usbNakReadCount = new int[2];
-            ushort[] usbCodeNumber = new ushort[2];
-            int[] usbRealInByteCount = new int[2];
-            byte[] usbInstructionLen = new byte[2];
             // secondary supplementary methods not returning  a complex datatype
             void InitValues()
             {

@@ -57,10 +57,18 @@ namespace RENSAVIA.UsbDevice
             systemMemory.SiSwVersion = Encoding.Default.GetString(new byte[] { data[14], data[15], data[16], data[17] }).Trim('\0', ' ').ToLower();
             int.TryParse(systemMemory.SiSwVersion, out int siSwVersion);
             systemMemory.SiSwVersionValue = siSwVersion;
+            if (data.Count < 30)
+            {
+                return systemMemory;
+            }
             systemMemory.BtHwPartBase = BitConverter.ToInt32(new byte[] { data[18], data[19], data[20], data[21] }, 0);
             systemMemory.BtHwPartExtension = BitConverter.ToInt32(new byte[] { data[22], data[23], data[24], data[25] }, 0);
             systemMemory.BtHwPartText = Encoding.Default.GetString(new byte[] { data[26], data[27], data[28], data[29] }).Trim('\0', ' ').ToUpper();
             systemMemory.BtHwVersion = systemMemory.BtHwPartBase + "-" + systemMemory.BtHwPartExtension + " " + systemMemory.BtHwPartText;
+            if (data.Count < 42)
+            {
+                return systemMemory;
+            }
             systemMemory.BtSwPartBase = BitConverter.ToInt32(new byte[] { data[34], data[35], data[36], data[37] }, 0);
             systemMemory.BtSwPartExtension = BitConverter.ToInt32(new byte[] { data[38], data[39], data[40], data[41] }, 0);
             systemMemory.BtSwVersion = systemMemory.BtSwPartBase + "-" + systemMemory.BtSwPartExtension;
