@@ -203,7 +203,7 @@ namespace RENSAVIA.UsbDevice
 
         public static void UninstallConnectedSa3UsbDeviceComPorts()
         {
-            var deviceIdRegex = new Regex(@"USB\\VID_0483&PID_5740\\(.+)$");
+            var deviceIdRegex = new Regex($@"USB\\VID_{ConnectedSaDevices.SA3_USB_VID}&PID_{ConnectedSaDevices.SA3_USB_PID}\\(.+)$");
             var allClassGuids = GetClassGUIDs("Ports");
 
             for (int classIndex = 0; classIndex < allClassGuids.Length; classIndex++)

@@ -59,7 +59,7 @@ namespace RENSAVIA.UsbDevice
 
         private static List<DeviceInfo> GetConnectedSa3UsbDevices()
         {
-            var deviceIdRegex = new Regex(@"USB\\VID_0483&PID_5740\\(.+)$");
+            var deviceIdRegex = new Regex($@"USB\\VID_{SA3_USB_VID}&PID_{SA3_USB_PID}\\(.+)$");
             return ComDeviceEnumerator
                 .GetAllCOMPorts()
                 .Where(comPort =>
