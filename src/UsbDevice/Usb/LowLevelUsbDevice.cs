@@ -26,13 +26,13 @@ namespace RENSAVIA.UsbDevice
         private readonly List<byte>[] usbRawBytes = { new List<byte>(), new List<byte>() };
         private readonly List<byte>[] usbInBytes = { new List<byte>(), new List<byte>() };
         private readonly byte[] usbCommandByte = new byte[2];
-        private readonly byte[] usbInstrLenth = new byte[2];
+        private readonly byte[] usbInstrLength = new byte[2];
         // Flags for communication states
         private readonly bool[] usbIsDlEread = new bool[2];
         private readonly bool[] usbIsStXread = new bool[2];
         private readonly bool[] usbIsEtXread = new bool[2];
         private readonly bool[] usbIsData = new bool[2];
-        private readonly bool[] usbIsHtoD = new bool[2];
+        private readonly bool[] usbIsExtended = new bool[2];
         // Counters
         private readonly int[] usbNakReadCount = new int[2];
         private readonly ushort[] usbCodeNumber = new ushort[2];
@@ -89,15 +89,15 @@ namespace RENSAVIA.UsbDevice
             byte[] lbaStart = new byte[] { C_FF, C_STX };
             byte[] lbaEnd = new byte[] { C_ETX };
             byte lubDataLen = data == null ? (byte)0 : (byte)data.Count;
-            List<byte> lList = new List<byte>() { (byte)commandByte, (byte)lubDataLen };
+            List<byte> crcData = new List<byte>() { commandByte, lubDataLen };
             if (data != null && data.Count > 0)
             {
-                lList.AddRange(data);
+                crcData.AddRange(data);
             }
-            byte[] lbaCRC = Helper.CRC_GetAsByteArray(Helper.Crc(lList.ToArray()));
+            byte[] lbaCRC = Helper.CRC_GetAsByteArray(Helper.Crc(crcData.ToArray()));
             l_uisSerialCmd.AddRange(lbaStart);
-            l_uisSerialCmd.Add((byte)commandByte);
-            l_uisSerialCmd.Add((byte)lubDataLen);
+            l_uisSerialCmd.Add(commandByte);
+            l_uisSerialCmd.Add(lubDataLen);
             if (data != null && data.Count > 0)
             {
                 l_uisSerialCmd.AddRange(data);
@@ -206,14 +206,14 @@ namespace RENSAVIA.UsbDevice
                                     InitValues();
                                     usbIsStXread[deviceIndex] = true;
                                     usbNakReadCount[deviceIndex] = 0;
-                                    usbIsHtoD[deviceIndex] = false;
+                                    usbIsExtended[deviceIndex] = false;
                                 }
                                 break;
                             }
                         case C_ETX:
                             {
                                 if ((usbInstructionLen[deviceIndex] == 0 | usbRealInByteCount[deviceIndex] >= usbInstructionLen[deviceIndex])
-                                    & (!usbIsHtoD[deviceIndex] | usbRealInByteCount[deviceIndex] > 1))
+                                    & (!usbIsExtended[deviceIndex] | usbRealInByteCount[deviceIndex] > 1))
                                 {
                                     usbIsEtXread[deviceIndex] = true;
                                 }
@@ -225,7 +225,7 @@ namespace RENSAVIA.UsbDevice
                             }
                         case C_DLE:
                             {
-                                if (usbIsHtoD[deviceIndex])
+                                if (usbIsExtended[deviceIndex])
                                 {
                                     usbIsData[deviceIndex] = true;
                                 }
@@ -238,15 +238,14 @@ namespace RENSAVIA.UsbDevice
                         case C_NAK:
                             {
                                 // Communication fault
-                                if (usbIsHtoD[deviceIndex] & usbIsStXread[deviceIndex])
+                                if (usbIsExtended[deviceIndex] & usbIsStXread[deviceIndex])
                                 {
                                     usbIsData[deviceIndex] = true;
                                 }
                                 else
                                 {
                                     // Device asking for instructions
-                                    Instruction lNak = new Instruction(C_NAK);
-                                    lInstructions.Add(lNak);
+                                    lInstructions.Add(new Instruction(C_NAK));
                                     InitValues();
                                 }
                                 break;
@@ -265,22 +264,22 @@ namespace RENSAVIA.UsbDevice
                         case 0:
                             {
                                 usbCommandByte[deviceIndex] = lubByte;
-                                usbIsHtoD[deviceIndex] = lubByte == 0x02 | (lubByte >= 0x80 & !(lubByte == 0xc4));
+                                usbIsExtended[deviceIndex] = lubByte == 0x02 | (lubByte >= 0x80 & !(lubByte == 0xc4));
                                 break;
                             }
                         case 1:
                             {
                                 usbCodeNumber[deviceIndex] = lubByte;
-                                usbInstrLenth[deviceIndex] = lubByte;
-                                if (usbIsHtoD[deviceIndex] && usbInstrLenth[deviceIndex] < 0xfc)
+                                usbInstrLength[deviceIndex] = lubByte;
+                                if (usbIsExtended[deviceIndex] && usbInstrLength[deviceIndex] < 0xfc)
                                 {
-                                    usbInstructionLen[deviceIndex] = (byte)(usbInstrLenth[deviceIndex] + 4);
+                                    usbInstructionLen[deviceIndex] = (byte)(usbInstrLength[deviceIndex] + 4);
                                 }
                                 break;
                             }
                         default:
                             {
-                                if (usbIsHtoD[deviceIndex] && usbRealInByteCount[deviceIndex] < 4)
+                                if (usbIsExtended[deviceIndex] && usbRealInByteCount[deviceIndex] < 4)
                                 {
                                     switch (usbRealInByteCount[deviceIndex])
                                     {
@@ -312,38 +311,38 @@ namespace RENSAVIA.UsbDevice
                 // Finish reading of the instruction
                 if (usbIsStXread[deviceIndex] && usbIsEtXread[deviceIndex])
                 {
-                    byte[] buffer = null;
+                    byte[] crcBytes = null;
                     Instruction lInstruction;
-                    if (usbIsHtoD[deviceIndex])
+                    if (usbIsExtended[deviceIndex])
                     {
-                        int lenCrc = usbInBytes[deviceIndex].ToArray().Length;
-                        buffer = new byte[2];
-                        buffer[0] = usbInBytes[deviceIndex][lenCrc - 2];
-                        buffer[1] = usbInBytes[deviceIndex][lenCrc - 1];
+                        int byteCount = usbInBytes[deviceIndex].Count;
+                        crcBytes = new byte[2];
+                        crcBytes[0] = usbInBytes[deviceIndex][byteCount - 2];
+                        crcBytes[1] = usbInBytes[deviceIndex][byteCount - 1];
                     }
                     byte[] instrData = null;
                     lInstruction = new Instruction(usbCommandByte[deviceIndex]);
-                    if (usbIsHtoD[deviceIndex] && usbInBytes[deviceIndex] != null)
+                    if (usbIsExtended[deviceIndex] && usbInBytes[deviceIndex] != null)
                     {
-                        int lenCrc = usbInBytes[deviceIndex].ToArray().Length;
-                        instrData = new byte[lenCrc <= 4 ? 0 : lenCrc - 4];
+                        int byteCount = usbInBytes[deviceIndex].Count;
+                        instrData = new byte[byteCount <= 4 ? 0 : byteCount - 4];
                         Array.ConstrainedCopy(usbInBytes[deviceIndex].ToArray(), 2, instrData, 0, instrData.Length);
-                        lInstruction = new Instruction(usbCommandByte[deviceIndex], usbInstrLenth[deviceIndex], instrData, buffer);
+                        lInstruction = new Instruction(usbCommandByte[deviceIndex], usbInstrLength[deviceIndex], instrData, crcBytes);
                     }
                     else
                     {
                         if (usbInBytes[deviceIndex] != null)
                         {
-                            int lenCrc = usbInBytes[deviceIndex].ToArray().Length;
-                            if (lenCrc >= 2)
+                            int byteCount = usbInBytes[deviceIndex].Count;
+                            if (byteCount >= 2)
                             {
-                                instrData = new byte[lenCrc - 1];
+                                instrData = new byte[byteCount - 1];
                                 Array.ConstrainedCopy(usbInBytes[deviceIndex].ToArray(), 1, instrData, 0, instrData.Length);
                             }
                             lInstruction = new Instruction(usbCommandByte[deviceIndex], instrData);
                         }
                     }
-                    lInstruction.CodeNumber = (uint)usbCodeNumber[deviceIndex];
+                    lInstruction.CodeNumber = usbCodeNumber[deviceIndex];
                     ResetCounters();
                     InitValues();
                     lInstructions.Add(lInstruction);
