@@ -132,7 +132,7 @@ namespace RENSAVIA.UsbDevice
         {
             _instructionQueue.Clear();
             List<byte> payload = new List<byte>();
-            payload.AddRange(BitConverter.GetBytes((ushort)SYSMEM_CURRENT_CARD_FAMILY));
+            payload.AddRange(BitConverter.GetBytes(SYSMEM_CURRENT_CARD_FAMILY));
             payload.Add((byte)cardFamily);
             SendInstruction(SDATA_WRITE, payload.ToArray(),
                     $"Write card family {cardFamily}");

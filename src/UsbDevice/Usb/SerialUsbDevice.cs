@@ -21,7 +21,7 @@ namespace RENSAVIA.UsbDevice
         public SerialUsbDevice(DeviceInfo deviceInfo)
         {
             _deviceInfo = deviceInfo;
-            _serialPort = new System.IO.Ports.SerialPort(_deviceInfo.DeviceName)
+            _serialPort = new SerialPort(_deviceInfo.DeviceName)
             {
                 Encoding = Encoding.Default,
                 ReceivedBytesThreshold = 1,
