@@ -11,7 +11,7 @@ namespace RENSAVIA.UsbDevice
     {
         private byte[] _bytes;
         private readonly byte _packageSize;
-        private List<byte> _sentFirmwarePackage;
+        private List<byte> _sentFirmwareBytes;
 
         public ushort NumberOfPackages { get; private set; }
 
@@ -19,7 +19,7 @@ namespace RENSAVIA.UsbDevice
         {
             _packageSize = packageSize;
             ReadFirmwareImage(fileAbsolutePath);
-            _sentFirmwarePackage = new List<byte>();
+            _sentFirmwareBytes = new List<byte>();
         }
 
         public List<byte> GetNextFirmwarePackage(ushort packageIndex)
@@ -32,7 +32,7 @@ namespace RENSAVIA.UsbDevice
             if (packageIndex == NumberOfPackages)
             {
                 Log.Debug("Original binary CRC: {OriginalCRC}, transfered data CRC: {TransferedCRC}",
-                    BitConverter.ToString(CrcCcitt.CRC_GetAsByteArray(CrcCcitt.GetCrc(_bytes))), CrcCcitt.CRC_GetAsByteArray(CrcCcitt.GetCrc(_sentFirmwarePackage.ToArray())));
+                    BitConverter.ToString(CrcCcitt.CRC_GetAsByteArray(CrcCcitt.GetCrc(_bytes))), CrcCcitt.CRC_GetAsByteArray(CrcCcitt.GetCrc(_sentFirmwareBytes.ToArray())));
                 
                 packageBytes.AddRange(CrcCcitt.CRC_GetAsByteArray(CrcCcitt.GetCrc(_bytes)));
             }
@@ -43,7 +43,7 @@ namespace RENSAVIA.UsbDevice
                     var lastPacketBuffer = new byte[_bytes.Length - packageIndex * _packageSize];
                     Array.ConstrainedCopy(_bytes, packageIndex * _packageSize, lastPacketBuffer, 0, lastPacketBuffer.Length);
                     
-                    _sentFirmwarePackage.AddRange(lastPacketBuffer);
+                    _sentFirmwareBytes.AddRange(lastPacketBuffer);
                     
                     packageBytes.AddRange(lastPacketBuffer);
                 }
@@ -52,7 +52,7 @@ namespace RENSAVIA.UsbDevice
                     var buffer = new byte[_packageSize];
                     Array.ConstrainedCopy(_bytes,  packageIndex * _packageSize, buffer, 0, _packageSize);
                     
-                    _sentFirmwarePackage.AddRange(buffer);
+                    _sentFirmwareBytes.AddRange(buffer);
                     
                     packageBytes.AddRange(buffer);
                 }
@@ -98,4 +98,4 @@ namespace RENSAVIA.UsbDevice
             }
         }
     }
-};
+}
