@@ -1,6 +1,6 @@
 /*
  * Stand-in for Windows' SetupAPI and registry (setupapi.dll, advapi32.dll), which Linux lacks; not part of the
- * product. Only the calls that src/UsbDevice/DeviceEnumerator.cs declares, with its signatures. The COM ports that
+ * product. Only the calls that src/UsbDevice/ComDeviceEnumerator.cs declares, with its signatures. The COM ports that
  * "Windows" knows are the lines of setupapi-ports.txt in the working directory:
  *     PortName|DeviceDesc|BusReportedDeviceDescription|FriendlyName|InstanceId
  * An empty field is a property that can't be read. SetupDiRemoveDevice deletes its port's line from that file.
