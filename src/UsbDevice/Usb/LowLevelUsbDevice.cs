@@ -26,7 +26,7 @@ namespace RENSAVIA.UsbDevice
         private readonly List<byte>[] usbRawBytes = { new List<byte>(), new List<byte>() };
         private readonly List<byte>[] usbInBytes = { new List<byte>(), new List<byte>() };
         private readonly byte[] usbCommandByte = new byte[2];
-        private readonly byte[] usbInstrLength = new byte[2];
+        private readonly byte[] usbNumberOfRecord = new byte[2];
         // Flags for communication states
         private readonly bool[] usbIsDlEread = new bool[2];
         private readonly bool[] usbIsStXread = new bool[2];
@@ -270,10 +270,10 @@ namespace RENSAVIA.UsbDevice
                         case 1:
                             {
                                 usbCodeNumber[deviceIndex] = lubByte;
-                                usbInstrLength[deviceIndex] = lubByte;
-                                if (usbIsExtended[deviceIndex] && usbInstrLength[deviceIndex] < 0xfc)
+                                usbNumberOfRecord[deviceIndex] = lubByte;
+                                if (usbIsExtended[deviceIndex] && usbNumberOfRecord[deviceIndex] < 0xfc)
                                 {
-                                    usbInstructionLen[deviceIndex] = (byte)(usbInstrLength[deviceIndex] + 4);
+                                    usbInstructionLen[deviceIndex] = (byte)(usbNumberOfRecord[deviceIndex] + 4);
                                 }
                                 break;
                             }
@@ -327,7 +327,7 @@ namespace RENSAVIA.UsbDevice
                         int byteCount = usbInBytes[deviceIndex].Count;
                         instrData = new byte[byteCount <= 4 ? 0 : byteCount - 4];
                         Array.ConstrainedCopy(usbInBytes[deviceIndex].ToArray(), 2, instrData, 0, instrData.Length);
-                        lInstruction = new Instruction(usbCommandByte[deviceIndex], usbInstrLength[deviceIndex], instrData, crcBytes);
+                        lInstruction = new Instruction(usbCommandByte[deviceIndex], usbNumberOfRecord[deviceIndex], instrData, crcBytes);
                     }
                     else
                     {
